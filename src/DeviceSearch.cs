@@ -44,6 +44,12 @@ namespace EldaZa.DST_210SB_Monitor
         Guid UUID_TX_DATA = Guid.Parse("6E400003B5A3F393E0A9E50E24DCCA9E");
 
         /// <summary>
+        /// The designer sets this .NET 6 Form property, which net48 lacks. The dialog is no MDI
+        /// parent, so the value only needs a place to stay.
+        /// </summary>
+        private bool MdiChildrenMinimizedAnchorBottom { get; set; }
+
+        /// <summary>
         /// コンストラクター
         /// </summary>
         public DeviceSearch()
