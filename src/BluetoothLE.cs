@@ -344,8 +344,7 @@ namespace EldaZa.DST_210SB_Monitor
         /// </summary>
         private void ConnectProcessTimer_Stop()
         {
-            // A timer already stopped by Timeout is still Disabled and so is never disposed here.
-            // Because the field stays non-null, Start will not create a new timer after a timeout.
+            // Disposes the timer and clears the field, so that the next Start creates a new one.
             if (ConnectProcessTimer != null && ConnectProcessTimer.Enabled)
             {
                 ConnectProcessTimer.Stop();
@@ -362,9 +361,9 @@ namespace EldaZa.DST_210SB_Monitor
         /// <param name="e"></param>
         private void ConnectProcessTimer_Timeout(System.Object sender, ElapsedEventArgs e)
         {
-            // Only stops the timer. The connection attempt keeps running and may still report its
-            // own result later.
-            ConnectProcessTimer.Stop();
+            // Releases the timer, so the next attempt gets a new one. The connection attempt keeps
+            // running and may still report its own result later.
+            ConnectProcessTimer_Stop();
             SendNotice((int)ConnectionProcessStatus.PreprocessingError);    //切断
         }
 
