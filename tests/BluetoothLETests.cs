@@ -43,30 +43,30 @@ namespace EldaZa.DST_210SB_Monitor
         private static void Connect(BluetoothLE bluetoothLE, ulong address)
             => Task.Run(() => bluetoothLE.ConnectDevice(new AdvertisementWatcherInformation { BluetoothDeviceAddrss_ulong = address }));
 
-        [Fact]
-        public void ConnectPassesEachPayloadThenReportsTheDrop()
+        /// <summary>
+        /// Connects to the address with one recorder for both the received texts and the statuses.
+        /// </summary>
+        private static Recorder Connected(ulong address)
         {
             Recorder recorder = new Recorder();
             BluetoothLE bluetoothLE = new BluetoothLE(recorder.Events.Add);
             bluetoothLE.Subscribe(recorder);
-            Connect(bluetoothLE, 0x0011AABB2233);
-            Assert.Equal(new object[] { Status.Success, "12.3", "12.5", "12.4", Status.Disconnect }, recorder.Take(5));
+            Connect(bluetoothLE, address);
+            return recorder;
+        }
+
+        [Fact]
+        public void ConnectPassesEachPayloadThenReportsTheDrop()
+        {
+            Assert.Equal(new object[] { Status.Success, "12.3", "12.5", "12.4", Status.Disconnect }, Connected(0x0011AABB2233).Take(5));
         }
 
         [Fact]
         public void FailedConnectionsAreReported()
         {
-            object Outcome(ulong address)
-            {
-                Recorder recorder = new Recorder();
-                BluetoothLE bluetoothLE = new BluetoothLE(recorder.Events.Add);
-                bluetoothLE.Subscribe(recorder);
-                Connect(bluetoothLE, address);
-                return recorder.Take(1)[0];
-            }
-            Assert.Equal(Status.PreprocessingError, Outcome(0));
-            Assert.Equal(Status.ServiceError, Outcome(0x665544332211));
-            Assert.IsAssignableFrom<Exception>(Outcome(0xC0FFEE000002));
+            Assert.Equal(Status.PreprocessingError, Connected(0).Take(1)[0]);
+            Assert.Equal(Status.ServiceError, Connected(0x665544332211).Take(1)[0]);
+            Assert.IsAssignableFrom<Exception>(Connected(0xC0FFEE000002).Take(1)[0]);
         }
 
         [Fact]
