@@ -55,6 +55,7 @@ namespace EldaZa.DST_210SB_Monitor
         /// exists, so a second attempt started before the first ends gets no timer of its own.
         /// </summary>
         static private System.Timers.Timer ConnectProcessTimer;                  //オートパワーオフ保護処理タイマ
+        static private readonly object ConnectProcessTimerLock = new object();   //タイマ停止の排他用
         private Guid UUID_SERVICE = new Guid("6E400001B5A3F393E0A9E50E24DCCA9E");//サービス情報
         private Guid UUID_TX_DATA = new Guid("6E400003B5A3F393E0A9E50E24DCCA9E");//キャラクタリスティック情報
 
@@ -83,12 +84,14 @@ namespace EldaZa.DST_210SB_Monitor
             //何かしらの理由で接続タイムアウト時の処置（10秒で接続できなかったら失敗を返す）
             ConnectProcessTimer_Start();
 
-            // Any exception, including one from the GATT calls, stops the timer and goes to
-            // observers through OnError instead of OnNext.
+            // Any exception, including one from the GATT calls, closes the device, stops the timer
+            // and goes to observers through OnError instead of OnNext.
             try
             {
                 //デバイスのBLE情報を取得
-                using (bluetootLeDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(advertisementData.BluetoothDeviceAddrss_ulong))
+                // The device stays open for the whole connection: DisconnectBleDevice disposes it,
+                // and so do the error paths below.
+                bluetootLeDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(advertisementData.BluetoothDeviceAddrss_ulong);
                 {
                     // FromBluetoothAddressAsync gives null when no device can be opened for the
                     // address; that is reported as PreprocessingError.
@@ -114,16 +117,21 @@ namespace EldaZa.DST_210SB_Monitor
                                 // The handler is attached before the CCCD write so that
                                 // notifications sent just after it are not missed.
                                 SelectCharacteristic.ValueChanged += Characteristic_ValueChanged;       //受信イベントをセット
-                                // The status returned by this write is not checked, so CCCDError
-                                // is never produced here.
-                                await SelectCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);//Popサインセット
-                                // Disconnect detection is attached only after notifications are
-                                // set up, so earlier failures report no Disconnect.
-                                bluetootLeDevice.ConnectionStatusChanged += DeviceConnectEvent;
-                                // The timer is stopped before the notice, so a late timeout cannot
-                                // follow the Success notice.
-                                ConnectProcessTimer_Stop();
-                                SendNotice(0);  // 正常処理
+                                // A rejected write is reported as CCCDError.
+                                if (await SelectCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify) == GattCommunicationStatus.Success)//Popサインセット
+                                {
+                                    // Disconnect detection is attached only after notifications are
+                                    // set up, so earlier failures report no Disconnect.
+                                    bluetootLeDevice.ConnectionStatusChanged += DeviceConnectEvent;
+                                    // The timer is stopped before the notice, so a late timeout cannot
+                                    // follow the Success notice.
+                                    ConnectProcessTimer_Stop();
+                                    SendNotice(0);  // 正常処理
+                                }
+                                else
+                                {
+                                    result = ConnectionProcessStatus.CCCDError;
+                                }
                             }
                             else
                             {
@@ -137,8 +145,8 @@ namespace EldaZa.DST_210SB_Monitor
                         }
                         else
                         {
-                            // The using block disposes the device again on exit. This branch also
-                            // nulls the field first, so it reads null afterwards.
+                            // Nulled after disposal, so DisconnectBleDevice and the catch do not
+                            // dispose it again.
                             bluetootLeDevice.Dispose();
                             bluetootLeDevice = null;
                             result = ConnectionProcessStatus.ServiceError;
@@ -150,8 +158,8 @@ namespace EldaZa.DST_210SB_Monitor
                         result = ConnectionProcessStatus.PreprocessingError;
                     }
 
-                    // Preprocessing and service errors are reported to observers. A characteristic
-                    // error is not reported and only tears down the connection.
+                    // Every error is reported to observers. A characteristic or CCCD error also tears
+                    // down the connection first.
                     if ((result == ConnectionProcessStatus.PreprocessingError) || (result == ConnectionProcessStatus.ServiceError))
                     {
                         //タイムアウト防止タイマーストップ
@@ -165,11 +173,13 @@ namespace EldaZa.DST_210SB_Monitor
                         //タイムアウト防止タイマーストップ
                         ConnectProcessTimer_Stop();
                         DisconnectBleDevice();
+                        SendNotice((int)result);
                     }
                 }
             }
             catch (Exception ex)
             {
+                bluetootLeDevice?.Dispose();
                 ConnectProcessTimer_Stop();
                 SendError(ex);
             }
@@ -345,12 +355,16 @@ namespace EldaZa.DST_210SB_Monitor
         private void ConnectProcessTimer_Stop()
         {
             // Disposes the timer and clears the field, so that the next Start creates a new one.
-            if (ConnectProcessTimer != null && ConnectProcessTimer.Enabled)
+            // The lock keeps the timeout and the connect path from stopping it at the same time.
+            lock (ConnectProcessTimerLock)
             {
-                ConnectProcessTimer.Stop();
-                ConnectProcessTimer.Elapsed -= ConnectProcessTimer_Timeout;
-                ConnectProcessTimer.Dispose();
-                ConnectProcessTimer = null;
+                if (ConnectProcessTimer != null && ConnectProcessTimer.Enabled)
+                {
+                    ConnectProcessTimer.Stop();
+                    ConnectProcessTimer.Elapsed -= ConnectProcessTimer_Timeout;
+                    ConnectProcessTimer.Dispose();
+                    ConnectProcessTimer = null;
+                }
             }
         }
 

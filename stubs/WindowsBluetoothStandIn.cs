@@ -172,11 +172,9 @@ namespace Windows.Devices.Bluetooth
         }
 
         /// <summary>
-        /// The open service keeps the link, as on Windows.
+        /// A closed device raises no more events; the open service keeps the link, as on Windows.
         /// </summary>
-        public void Dispose()
-        {
-        }
+        public void Dispose() => ConnectionStatusChanged = null;
     }
 }
 
