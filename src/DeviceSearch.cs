@@ -118,8 +118,8 @@ namespace EldaZa.DST_210SB_Monitor
             // A packet without a local name never passes the name check below.
             string name = eventArgs.Advertisement.LocalName;
 
-            // Packets that arrive after the tick has stopped and nulled the watcher are ignored
-            // here.
+            // Packets that arrive after the tick or the closing of the form has stopped and nulled
+            // the watcher are ignored here.
             if (advertisementWatcher != null)
             {
                 foreach (var serviceUuid in eventArgs.Advertisement.ServiceUuids)
@@ -197,6 +197,23 @@ namespace EldaZa.DST_210SB_Monitor
             }
             //ウィンドウを閉じる
             Close();
+        }
+
+        /// <summary>
+        /// 検索中にウィンドウを閉じた場合、スキャンタイマーとBLEのAdvertisement情報取得を停止
+        /// </summary>
+        /// <param name="e">イベント</param>
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            // The tick would stop the watcher, but the timer goes with the form, so it is stopped here.
+            if (advertisementWatcher != null)
+            {
+                tmrScanTimer.Stop();
+                advertisementWatcher.Stop();
+                advertisementWatcher.Received -= AdvertisementWatcher_Received;
+                advertisementWatcher = null;
+            }
+            base.OnFormClosed(e);
         }
 
         /// <summary>
