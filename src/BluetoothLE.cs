@@ -126,7 +126,7 @@ namespace EldaZa.DST_210SB_Monitor
                                     // The timer is stopped before the notice, so a late timeout cannot
                                     // follow the Success notice.
                                     ConnectProcessTimer_Stop();
-                                    SendNotice(0);  // 正常処理
+                                    SendNotice((int)ConnectionProcessStatus.Success);  // 正常処理
                                 }
                                 else
                                 {
