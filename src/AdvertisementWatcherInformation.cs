@@ -38,7 +38,7 @@ namespace EldaZa.DST_210SB_Monitor
             BluetoothDeviceAddrss_string = null;
             Name = null;
             // Guid.Empty, meaning no service UUID has been recorded.
-            ServiceUuid = new System.Guid("00000000-0000-0000-0000-000000000000");
+            ServiceUuid = Guid.Empty;
             // 0 marks an unset address. ConnectDevice passes this value to
             // FromBluetoothAddressAsync unchanged.
             BluetoothDeviceAddrss_ulong = 0;
