@@ -281,7 +281,7 @@ namespace EldaZa.DST_210SB_Monitor
         /// <summary>
         /// エラー通知処理
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="err"></param>
         public void SendError(Exception err)
         {
             foreach (var observer in m_observers)
@@ -318,8 +318,8 @@ namespace EldaZa.DST_210SB_Monitor
             /// <summary>
             /// コンストラクタ
             /// </summary>
-            /// <param name="notificationUsers"></param>
-            /// <param name="notificationUser"></param>
+            /// <param name="observers"></param>
+            /// <param name="observer"></param>
             public Unsubscriber(List<IObserver<int>> observers, IObserver<int> observer)
             {
                 this.m_observers = observers;
