@@ -95,7 +95,7 @@ namespace Windows.Devices.Bluetooth
                 {
                     Address = Convert.ToUInt64(fields[0].Trim(), 16),
                     Name = fields.Length > 1 ? fields[1] : "",
-                    ServiceUuid = fields.Length > 2 && fields[2].Trim() != "" ? Guid.Parse(fields[2]) : (Guid?)null,
+                    ServiceUuid = fields.Length > 2 && fields[2].Trim() != "" ? Guid.Parse(fields[2]) : null,
                     Payloads = fields.Skip(3).ToArray(),
                 })
                 .ToList();
